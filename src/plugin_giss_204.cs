@@ -713,19 +713,17 @@ namespace plugins
                 destValores.DescontoCondicionado = origValores.DescontoCondicionado;
                 destValores.DescontoCondicionadoSpecified = origValores.DescontoCondicionadoSpecified;
 
-                // A discount is left out only when the flag is on and the decimal prints as
-                // "0,00". That depends on the current culture using a comma and on the value
-                // having two decimal places: 0.00m gives "0,00" under a comma culture, but 0m
-                // prints "0" and is still sent.
+                // A discount is left out only when the flag is on and its value is zero, whatever
+                // the culture and the number of decimal places (0m and 0.00m alike).
                 if ((naoEnviarDescontoCondicionado.Equals("sim", StringComparison.OrdinalIgnoreCase))
                     && (String.IsNullOrEmpty(destValores.DescontoCondicionado.ToString())
-                    || (destValores.DescontoCondicionado.ToString().Equals("0,00", StringComparison.OrdinalIgnoreCase))))
+                    || (destValores.DescontoCondicionado == 0)))
                 {
                     destValores.DescontoCondicionadoSpecified = false;
                 }
                 if ((naoEnviarDescontoIncondicionado.Equals("sim", StringComparison.OrdinalIgnoreCase))
                     && (String.IsNullOrEmpty(destValores.DescontoIncondicionado.ToString())
-                    || (destValores.DescontoIncondicionado.ToString().Equals("0,00", StringComparison.OrdinalIgnoreCase))))
+                    || (destValores.DescontoIncondicionado == 0)))
                 {
                     destValores.DescontoIncondicionadoSpecified = false;
                 }
@@ -1285,14 +1283,14 @@ namespace plugins
                 string mensagem = "";
                 if (cNumero != null && cNumero.Count > 0)
                 {
-                    // Only the first line of the tracking file is used. Serie is always "E", Tipo
-                    // and Status 1, and Competencia repeats DataEmissao.
+                    // The RPS number and series come from the tracking file. Tipo and Status are
+                    // 1, and Competencia repeats DataEmissao.
                     retorno = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse><InfNfse>" +
                               "<Numero>" + cNumero[0].InnerText + "</Numero>" +
                               "<CodigoVerificacao>" + cCodigoVerificacao[0].InnerText + "</CodigoVerificacao>" +
                               "<DataEmissao>" + cDataEmissao[0].InnerText + "</DataEmissao>" +
                               "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps>" +
-                              "<Numero>" + num + "</Numero><Serie>E</Serie><Tipo>1</Tipo>" +
+                              "<Numero>" + num + "</Numero><Serie>" + ser + "</Serie><Tipo>1</Tipo>" +
                               "</IdentificacaoRps><DataEmissao>" + cDataEmissao[0].InnerText + "</DataEmissao>" +
                               "<Status>1</Status></Rps><Competencia>" + cDataEmissao[0].InnerText + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
 
