@@ -433,7 +433,7 @@ namespace plugins
             // other attribute order leaves the root prefixed.
             envioTeste = envioTeste.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
             // Covers the root written with xsi declared before xsd.
-            envioTeste = envioTeste.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-lote-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
+            envioTeste = envioTeste.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
             envioTeste = envioTeste.Replace("<tipos:IdentificacaoRps>","<IdentificacaoRps>");
             envioTeste = envioTeste.Replace("</tipos:IdentificacaoRps>", "</IdentificacaoRps>");
             envioTeste = envioTeste.Replace("<tipos:Prestador>", "<Prestador>");
@@ -784,11 +784,11 @@ namespace plugins
                     destTomador.RazaoSocial = origTomador.RazaoSocial;
                     // Reads ComplementoServicos at the same index as the RPS, so that array must
                     // have an entry for each RPS that reaches this branch. A null country code
-                    // keeps the fixed value.
+                    // keeps the fixed value, and a Bacen code is turned into the country table's.
                     if (origServico.ExigibilidadeISS == 4)
                     {
                         if (orig.ComplementoServicos[i].Servico.CodigoPais != null)
-                            destServico.CodigoPais = orig.ComplementoServicos[i].Servico.CodigoPais;
+                            destServico.CodigoPais = Paises.PesquisaPaises(orig.ComplementoServicos[i].Servico.CodigoPais);
                     }
 
                     if (origTomador.Endereco != null)
