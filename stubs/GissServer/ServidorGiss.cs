@@ -136,8 +136,8 @@ namespace GissServer
 
         string ConsultaLote(XmlElement raiz, string prestador)
         {
-            XmlNode protocolo = raiz.GetElementsByTagName("Protocolo", raiz.NamespaceURI)[0];
-            List<Nfse> lote = notas.Where(n => n.Prestador == prestador && protocolo != null && n.Protocolo == protocolo.InnerText).ToList();
+            string protocolo = Campo(raiz, "Protocolo", raiz.NamespaceURI);
+            List<Nfse> lote = notas.Where(n => n.Prestador == prestador && n.Protocolo == protocolo).ToList();
             if (lote.Count == 0)
                 return Erro("E86", "Protocolo não encontrado para o prestador.", "Confira o número do protocolo e o CPF/CNPJ do prestador.");
             return "<Situacao>4</Situacao><ListaNfse>" + string.Concat(lote.Select(CompNfse)) + "</ListaNfse>";
@@ -179,11 +179,12 @@ namespace GissServer
         }
 
         /// <summary>
-        /// A data field, by local name in the tipos namespace, or null when it is missing.
+        /// A data field, by local name in the tipos namespace unless another is given, or null
+        /// when it is missing.
         /// </summary>
-        static string Campo(XmlElement elemento, string nome)
+        static string Campo(XmlElement elemento, string nome, string ns = TIPOS)
         {
-            XmlNode campo = elemento.GetElementsByTagName(nome, TIPOS)[0];
+            XmlNode campo = elemento.GetElementsByTagName(nome, ns)[0];
             return campo == null ? null : campo.InnerText;
         }
 
