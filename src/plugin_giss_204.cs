@@ -1266,6 +1266,7 @@ namespace plugins
                 StreamReader sr = new StreamReader("lotes\\" + lote);
                 string num = sr.ReadLine();
                 string ser = sr.ReadLine();
+                sr.Close();
 
                 XmlDocument xmlResp = new XmlDocument();
                 XmlNodeList msgCod = null;
@@ -1593,9 +1594,9 @@ namespace plugins
         {
             HttpWebRequest wr = (HttpWebRequest)System.Net.WebRequest.Create(url);
 
-            // The client certificate is attached only for https URLs. Plain http sends no
-            // certificate.
-            if (url.ToLower().StartsWith("https"))
+            // The client certificate is attached only for https URLs, when there is one. Plain
+            // http, or no certificate, sends none.
+            if (url.ToLower().StartsWith("https") && certificado != null)
             {
                 wr.ClientCertificates.Add((System.Security.Cryptography.X509Certificates.X509Certificate)certificado);
             }

@@ -1,8 +1,11 @@
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -98,6 +101,52 @@ namespace plugin_giss_204.Tests
                     byte[] corpo = Encoding.UTF8.GetBytes(Resposta);
                     contexto.Response.OutputStream.Write(corpo, 0, corpo.Length);
                     contexto.Response.Close();
+                }
+            });
+            atendimento.IsBackground = true;
+            atendimento.Start();
+        }
+    }
+
+    /// <summary>
+    /// ServidorFixo over https: a TLS listener on a free loopback port with the test certificate,
+    /// which the client is told to trust, answering each POST with Resposta.
+    /// </summary>
+    public class ServidorTls
+    {
+        public readonly string Url;
+        public string Resposta;
+        public string Recebido;
+
+        public ServidorTls(string resposta)
+        {
+            Resposta = resposta;
+            ServicePointManager.ServerCertificateValidationCallback = (remetente, certificado, cadeia, erros) => true;
+            TcpListener ouvinte = new TcpListener(IPAddress.Loopback, 0);
+            ouvinte.Start();
+            Url = "https://127.0.0.1:" + ((IPEndPoint)ouvinte.LocalEndpoint).Port + "/";
+            Thread atendimento = new Thread(() =>
+            {
+                while (true)
+                {
+                    using (TcpClient cliente = ouvinte.AcceptTcpClient())
+                    using (SslStream tls = new SslStream(cliente.GetStream()))
+                    {
+                        tls.AuthenticateAsServer(Ambiente.Certificado, false, SslProtocols.Tls12, false);
+                        string cabecalho = "";
+                        while (!cabecalho.EndsWith("\r\n\r\n"))
+                            cabecalho += (char)tls.ReadByte();
+                        byte[] pedido = new byte[int.Parse(Regex.Match(cabecalho, @"Content-Length: *(\d+)", RegexOptions.IgnoreCase).Groups[1].Value)];
+                        for (int lidos = 0; lidos < pedido.Length; )
+                            lidos += tls.Read(pedido, lidos, pedido.Length - lidos);
+                        XmlDocument soap = new XmlDocument();
+                        soap.LoadXml(Encoding.UTF8.GetString(pedido));
+                        Recebido = soap.GetElementsByTagName("nfseDadosMsg")[0].InnerText;
+                        byte[] corpo = Encoding.UTF8.GetBytes(Resposta);
+                        byte[] inicio = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + corpo.Length + "\r\nConnection: close\r\n\r\n");
+                        tls.Write(inicio, 0, inicio.Length);
+                        tls.Write(corpo, 0, corpo.Length);
+                    }
                 }
             });
             atendimento.IsBackground = true;

@@ -57,6 +57,20 @@ namespace plugin_giss_204.Tests
         }
 
         [Fact]
+        public void ConsultarLoteRps_SemCertificadoEnviaSemAssinaturaTambemPorHttps()
+        {
+            ServidorTls servidor = new ServidorTls("<ConsultarLoteRpsResposta><Situacao>2</Situacao><ListaMensagemRetorno><MensagemRetorno>" +
+                "<Codigo>E92</Codigo><Mensagem>Lote em processamento</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>");
+            string resposta = null;
+
+            plugin.BeltaroConsultarLoteRps(Ambiente.Le<nfsetipos.BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps.xml"), servidor.Url, null, ref resposta);
+
+            Assert.Contains("<Protocolo>000001</Protocolo>", servidor.Recebido);
+            Assert.DoesNotContain("Signature", servidor.Recebido);
+            Assert.Equal("2", Ambiente.Campo(resposta, "Situacao"));
+        }
+
+        [Fact]
         public void ConsultarNfseRps_DevolveANfseDoRps()
         {
             nfsetipos.BeltaroEnviarLoteRpsEnvio lote = Ambiente.Lote();
