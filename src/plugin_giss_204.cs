@@ -21,8 +21,6 @@ namespace plugins
     /// </summary>
     public class plugin_giss_204 : nfsecomum.IPluginSolucao
     {
-        private string protocolo = null;
-
         /// <summary>
         /// Returned by Versao to the host. VERSAO below only appears in log lines.
         /// </summary>
@@ -199,7 +197,7 @@ namespace plugins
             // opens the connection. With Expect100Continue off, the body goes out with the headers
             // instead of waiting for a 100 reply.
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             // The signed lot travels as text inside CDATA, so it is neither escaped nor parsed by
             // the envelope. A payload containing "]]>" would end the CDATA section early.
@@ -366,7 +364,7 @@ namespace plugins
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
 
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             
             // Missing, non-numeric, zero or negative values mean no wait. "5" waits 5000 ms on the
@@ -448,7 +446,7 @@ namespace plugins
             // markup throws before anything is sent.
             xmlDoc2.LoadXml(envioTeste);
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             if (certificado != null)
             {
@@ -579,7 +577,7 @@ namespace plugins
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
             // Set before Transmite, which is the only step that needs them.
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string respostaOriginal = Transmite(url, certificado, "CancelarNfse", soap);
             nfsecomum.Log.WriteLine("Resposta Original: " + respostaOriginal);
 
@@ -826,12 +824,11 @@ namespace plugins
 
             string retorno = "";
             XmlDocument temp1 = new XmlDocument();
-            XmlNodeList protocol = null;
             XmlNodeList dtRcbt = null;
             XmlNodeList msgRetorno = null;
 
 
-            retorno = orig.ToString();
+            retorno = orig;
             try
             {
 
@@ -868,7 +865,6 @@ namespace plugins
                     {
                         if (msgRetorno.Count > 0)
                         {
-                            msgRetorno = temp1.GetElementsByTagName("MensagemRetorno", "*");
                             string strTemp = "";
                             foreach (XmlNode node in msgRetorno)
                             {
@@ -986,8 +982,7 @@ namespace plugins
             // from the untrimmed string, and non-digits make long.Parse throw.
             if (numero.Trim().Length > 11)
             {
-                 long _numero = long.Parse(numero.Substring(4));
-                 numero = _numero.ToString();
+                 numero = long.Parse(numero.Substring(4)).ToString();
             }
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numero;
       
@@ -1011,14 +1006,14 @@ namespace plugins
                 XmlDocument xmlResp = new XmlDocument();
                 XmlNodeList cNumero = null;
 
-                xmlResp.LoadXml(orig.ToString());
+                xmlResp.LoadXml(orig);
                 cNumero = xmlResp.GetElementsByTagName("Numero", "*");
 
                 // The confirmation is built from the request, not from the reply, and echoes the
                 // number as the caller sent it, before shortening.
                 if ((cNumero != null) && (cNumero.Count > 0))
                 {
-                    temp = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaRetCancelamento(orig.ToString(), envio) + "</CancelarNfseResposta>";
+                    temp = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaRetCancelamento(orig, envio) + "</CancelarNfseResposta>";
                 }
                 else
                 {
@@ -1063,7 +1058,6 @@ namespace plugins
             string numNota = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cnpjPrestador = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             string hora = System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
-            string retornoConvertido = "";
             string retorno;
             retorno = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numNota +
                 "</Numero><CpfCnpj><Cnpj>" + cnpjPrestador + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal +
@@ -1125,7 +1119,6 @@ namespace plugins
                 xmlResp.LoadXml(respPref);
                 XmlNodeList cListaMensagemRetorno = null;
                 XmlNodeList cDataEmissao = xmlResp.GetElementsByTagName("DataEmissao", "*");
-                XmlNodeList cDataEmissao2 = xmlResp.GetElementsByTagName("DataEmissao", "*");
                 XmlNodeList cNumero = xmlResp.GetElementsByTagName("Numero", "*");
                 XmlNodeList cCompNfse = xmlResp.GetElementsByTagName("CompNfse", "*");
                 XmlNodeList cIdentificacaoRps = xmlResp.GetElementsByTagName("IdentificacaoRps", "*");
@@ -1190,13 +1183,10 @@ namespace plugins
                 XmlDocument xmlResp = new XmlDocument();
                 xmlResp.LoadXml(respPref);
                 XmlNodeList cListaMensagemRetorno = xmlResp.GetElementsByTagName("ListaMensagemRetorno", "*");
-                XmlNodeList msgCod = xmlResp.GetElementsByTagName("MensagemRetorno", "*");
                 XmlNodeList cDataEmissao = xmlResp.GetElementsByTagName("DataEmissao", "*");
-                XmlNodeList cDataEmissao2 = xmlResp.GetElementsByTagName("DataEmissao", "*");
                 XmlNodeList cNumero = xmlResp.GetElementsByTagName("Numero", "*");
                 XmlNodeList cCodigoVerificacao = xmlResp.GetElementsByTagName("CodigoVerificacao", "*");
                 XmlNodeList cIdentificacaoRps = xmlResp.GetElementsByTagName("IdentificacaoRps", "*");
-                XmlNodeList cOptanteSimplesNacional = xmlResp.GetElementsByTagName("OptanteSimplesNacional", "*");
 
                 string msgRetAux = "";
 
@@ -1271,16 +1261,12 @@ namespace plugins
                 XmlDocument xmlResp = new XmlDocument();
                 XmlNodeList msgCod = null;
                 XmlNodeList cDataEmissao = null;
-                XmlNodeList cDataEmissao2 = null;
                 XmlNodeList cNumero = null;
                 XmlNodeList cCodigoVerificacao = null;
-                XmlNodeList cOptanteSimplesN = null;
                 xmlResp.LoadXml(respPref);
                 cDataEmissao = xmlResp.GetElementsByTagName("DataEmissao", "*");
-                cDataEmissao2 = xmlResp.GetElementsByTagName("DataEmissao", "*");
                 cNumero = xmlResp.GetElementsByTagName("Numero", "*");
                 cCodigoVerificacao = xmlResp.GetElementsByTagName("CodigoVerificacao", "*");
-                cOptanteSimplesN = xmlResp.GetElementsByTagName("OptanteSimplesNacional", "*");
                 string mensagem = "";
                 if (cNumero != null && cNumero.Count > 0)
                 {
@@ -1598,7 +1584,7 @@ namespace plugins
             // http, or no certificate, sends none.
             if (url.ToLower().StartsWith("https") && certificado != null)
             {
-                wr.ClientCertificates.Add((System.Security.Cryptography.X509Certificates.X509Certificate)certificado);
+                wr.ClientCertificates.Add(certificado);
             }
             wr.Method = "POST";
             wr.ContentType = "text/xml;charset=UTF-8";
