@@ -27,8 +27,8 @@ namespace plugins
         const string VERSAONOVA = "6";
         const string VERSAO = "v6 08/10/2025";
         /// <summary>
-        /// Written as LoteRps.versao. Keep it equal to the 2.04 written in the cabecalho inside
-        /// every SOAP envelope below.
+        /// Written as LoteRps.versao. Keep it equal to the 2.04 in CABECALHO, which every SOAP
+        /// envelope below carries.
         /// </summary>
         const string VERSAO_ABRASF = "2.04";
         const string CABECALHO = "<cabecalho versao=\"2.04\" xmlns=\"http://www.giss.com.br/cabecalho-v2_04.xsd\"><versaoDados>2.04</versaoDados></cabecalho>";
@@ -201,7 +201,7 @@ namespace plugins
 
             // The signed lot travels as text inside CDATA, so it is neither escaped nor parsed by
             // the envelope. A payload containing "]]>" would end the CDATA section early.
-            string soap = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:RecepcionarLoteRpsRequest><nfseCabecMsg><![CDATA[<cabecalho versao=\"2.04\" xmlns=\"http://www.giss.com.br/cabecalho-v2_04.xsd\"><versaoDados>2.04</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:RecepcionarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
+            string soap = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:RecepcionarLoteRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:RecepcionarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
            
             
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
@@ -359,7 +359,7 @@ namespace plugins
             envioTeste = xmlDoc2.OuterXml;
             nfsecomum.Log.WriteLine("ENVIO Assinado\r\n" + envioTeste);
 
-            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarLoteRpsRequest><nfseCabecMsg><![CDATA[<cabecalho versao=\"2.04\" xmlns=\"http://www.giss.com.br/cabecalho-v2_04.xsd\"><versaoDados>2.04</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:ConsultarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
+            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarLoteRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:ConsultarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
 
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
 
@@ -456,7 +456,7 @@ namespace plugins
             envioTeste = xmlDoc2.OuterXml;
             nfsecomum.Log.WriteLine("Envio assinado \n" + envioTeste);
 
-            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarNfsePorRpsRequest><nfseCabecMsg><![CDATA[<cabecalho versao=\"2.04\" xmlns=\"http://www.giss.com.br/cabecalho-v2_04.xsd\"><versaoDados>2.04</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:ConsultarNfsePorRpsRequest></soapenv:Body></soapenv:Envelope>";
+            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarNfsePorRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:ConsultarNfsePorRpsRequest></soapenv:Body></soapenv:Envelope>";
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
 
 
@@ -571,7 +571,7 @@ namespace plugins
             nfsecomum.Log.WriteLine("ENVIO assinado\r\n" + envioTeste);
 
             //Soap 1.1
-           String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:CancelarNfseRequest><nfseCabecMsg><![CDATA[<cabecalho versao=\"2.04\" xmlns=\"http://www.giss.com.br/cabecalho-v2_04.xsd\"><versaoDados>2.04</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:CancelarNfseRequest></soapenv:Body></soapenv:Envelope>";
+           String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:CancelarNfseRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:CancelarNfseRequest></soapenv:Body></soapenv:Envelope>";
 
 
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
