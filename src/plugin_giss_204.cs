@@ -77,13 +77,13 @@ namespace plugins
             // leaves this method before anything is sent.
             Paises.CarregaPaises();
 
-            nfse_giss_204.EnviarLoteRpsEnvio teste1 = this.ConverteEnviarLoteRpsEnvio(envio);
+            nfse_giss_204.EnviarLoteRpsEnvio envioGiss = this.ConverteEnviarLoteRpsEnvio(envio);
 
             // 512000 is only the starting capacity. The stream grows if the serialized lot is
             // larger.
             Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_giss_204.EnviarLoteRpsEnvio));
-            serializer.Serialize(stream, teste1);
+            serializer.Serialize(stream, envioGiss);
             stream.Seek(0, SeekOrigin.Begin);
 
             int tamanho = (int)stream.Length;
@@ -91,11 +91,11 @@ namespace plugins
             stream.Read(binFile, 0, tamanho);
             // The Replace calls that strip the XML declaration match only the exact text <?xml
             // version="1.0"?>. A declaration carrying an encoding attribute would stay in place.
-            string envioTeste = Encoding.UTF8.GetString(binFile);
+            string envioTexto = Encoding.UTF8.GetString(binFile);
 
-            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTeste);
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTexto);
             XmlDocument envioXML = new XmlDocument();
-            envioXML.LoadXml(envioTeste);
+            envioXML.LoadXml(envioTexto);
 
             // The serializer writes <TomadorServico/> when a tomador object exists but all its
             // fields are null. The service is then sent no tomador at all.
@@ -110,13 +110,13 @@ namespace plugins
                     // InfDeclaracaoPrestacaoServico, and RemoveChild requires that element to be
                     // its parent, so this handles a single-RPS lot.
                     tomadoresservicoselementosprincipal[0].RemoveChild(temptomador);
-                    envioTeste = envioXML.OuterXml;
+                    envioTexto = envioXML.OuterXml;
                     nfsecomum.Log.WriteLine("Tag <TomadorServico/> removida");
 
                 }
             }
 
-            envioTeste = envioTeste.Replace("<?xml version=\"1.0\"?>", "");
+            envioTexto = envioTexto.Replace("<?xml version=\"1.0\"?>", "");
 
             XmlNamespaceManager ns = new XmlNamespaceManager(envioXML.NameTable);
             ns.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
@@ -166,15 +166,15 @@ namespace plugins
             // Serialized again so that the xmlns attributes set above are written out as plain
             // declarations. The four elements above and their descendants then fall in the tipos
             // namespace.
-            envioTeste = envioXML.OuterXml;
-            envioTeste = envioTeste.Replace("<?xml version=\"1.0\"?>", "");
+            envioTexto = envioXML.OuterXml;
+            envioTexto = envioTexto.Replace("<?xml version=\"1.0\"?>", "");
 
-            nfsecomum.Log.WriteLine ("ENVIO Alterado\r\n" + envioTeste);
+            nfsecomum.Log.WriteLine ("ENVIO Alterado\r\n" + envioTexto);
 
             XmlDocument xmlDoc = new XmlDocument();
             // Reparsed from the text, so the signer sees the namespaces the service expects.
             // Signing the first document would sign the old nfse.xsd names.
-            xmlDoc.LoadXml(envioTeste);
+            xmlDoc.LoadXml(envioTexto);
 
             {
                 // Without a certificate the lot is sent unsigned.
@@ -190,8 +190,8 @@ namespace plugins
                 }
             }
 
-            envioTeste = xmlDoc.OuterXml;
-            nfsecomum.Log.WriteLine("ENVIO assinado\r\n" + envioTeste);
+            envioTexto = xmlDoc.OuterXml;
+            nfsecomum.Log.WriteLine("ENVIO assinado\r\n" + envioTexto);
 
             // These are process-wide settings, not per request. They must be set before Transmite
             // opens the connection. With Expect100Continue off, the body goes out with the headers
@@ -201,7 +201,7 @@ namespace plugins
 
             // The signed lot travels as text inside CDATA, so it is neither escaped nor parsed by
             // the envelope. A payload containing "]]>" would end the CDATA section early.
-            string soap = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:RecepcionarLoteRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:RecepcionarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
+            string soap = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:RecepcionarLoteRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTexto + "]]></nfseDadosMsg></nfse:RecepcionarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
            
             
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
@@ -294,22 +294,22 @@ namespace plugins
             // Setting "timeout", in seconds, keyed by the provider's CpfCnpj.
             string ConsultarLoteRpsTimeOut = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "timeout");
 
-            nfse_giss_204.ConsultarLoteRpsEnvio teste1 = this.ConverteConsultarLoteRpsEnvio(envio);
+            nfse_giss_204.ConsultarLoteRpsEnvio envioGiss = this.ConverteConsultarLoteRpsEnvio(envio);
 
             Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_giss_204.ConsultarLoteRpsEnvio));
-            serializer.Serialize(stream, teste1);
+            serializer.Serialize(stream, envioGiss);
             stream.Seek(0, SeekOrigin.Begin);
 
             int tamanho = (int)stream.Length;
             Byte[] binFile = new Byte[stream.Length];
             stream.Read(binFile, 0, tamanho);
-            string envioTeste = Encoding.UTF8.GetString(binFile);
-            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTeste);
+            string envioTexto = Encoding.UTF8.GetString(binFile);
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTexto);
 
             XmlDocument envioXML = new XmlDocument();
-            envioXML.LoadXml(envioTeste);
-            envioTeste = envioTeste.Replace("<?xml version=\"1.0\"?>", "");
+            envioXML.LoadXml(envioTexto);
+            envioTexto = envioTexto.Replace("<?xml version=\"1.0\"?>", "");
 
 
             XmlNamespaceManager ns = new XmlNamespaceManager(envioXML.NameTable);
@@ -341,25 +341,25 @@ namespace plugins
             // The prefixes are added on the text, so they only match tags written exactly as
             // <Cnpj>, <InscricaoMunicipal> and <CpfCnpj> with no attributes. Prestador and
             // Protocolo stay in the default namespace.
-            envioTeste = envioXML.OuterXml;
-            envioTeste = envioTeste.Replace("<Cnpj>", "<tipos:Cnpj>").Replace("</Cnpj>", "</tipos:Cnpj>");
-            envioTeste = envioTeste.Replace("<InscricaoMunicipal>", "<tipos:InscricaoMunicipal>").Replace("</InscricaoMunicipal>", "</tipos:InscricaoMunicipal>");
-            envioTeste = envioTeste.Replace("<CpfCnpj>", "<tipos:CpfCnpj>").Replace("</CpfCnpj>", "</tipos:CpfCnpj>");
+            envioTexto = envioXML.OuterXml;
+            envioTexto = envioTexto.Replace("<Cnpj>", "<tipos:Cnpj>").Replace("</Cnpj>", "</tipos:Cnpj>");
+            envioTexto = envioTexto.Replace("<InscricaoMunicipal>", "<tipos:InscricaoMunicipal>").Replace("</InscricaoMunicipal>", "</tipos:InscricaoMunicipal>");
+            envioTexto = envioTexto.Replace("<CpfCnpj>", "<tipos:CpfCnpj>").Replace("</CpfCnpj>", "</tipos:CpfCnpj>");
 
-            nfsecomum.Log.WriteLine("ENVIO alterado \r\n" + envioTeste);
+            nfsecomum.Log.WriteLine("ENVIO alterado \r\n" + envioTexto);
 
             XmlDocument xmlDoc2 = new XmlDocument();
             // Reparsed so the tipos: prefixes resolve through the declaration added on the root
             // before signing.
-            xmlDoc2.LoadXml(envioTeste);
+            xmlDoc2.LoadXml(envioTexto);
             if (certificado != null)
             {
                 nfsecomum.AssinadorXml.AssinaXML(certificado, "Protocolo", null, null, ref xmlDoc2);
             }
-            envioTeste = xmlDoc2.OuterXml;
-            nfsecomum.Log.WriteLine("ENVIO Assinado\r\n" + envioTeste);
+            envioTexto = xmlDoc2.OuterXml;
+            nfsecomum.Log.WriteLine("ENVIO Assinado\r\n" + envioTexto);
 
-            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarLoteRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:ConsultarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
+            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarLoteRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTexto + "]]></nfseDadosMsg></nfse:ConsultarLoteRpsRequest></soapenv:Body></soapenv:Envelope>";
 
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
 
@@ -408,43 +408,43 @@ namespace plugins
         {
             nfsecomum.Log.WriteLine("plugin_giss204 BeltaroConsultarNfseRps " + VERSAO);
 
-            nfse_giss_204.ConsultarNfseRpsEnvio teste1 = this.ConverteConsultarNfseRpsEnvio(envio);
+            nfse_giss_204.ConsultarNfseRpsEnvio envioGiss = this.ConverteConsultarNfseRpsEnvio(envio);
 
             Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_giss_204.ConsultarNfseRpsEnvio));
-            serializer.Serialize(stream, teste1);
+            serializer.Serialize(stream, envioGiss);
             stream.Seek(0, SeekOrigin.Begin);
 
             int tamanho = (int)stream.Length;
             Byte[] binFile = new Byte[stream.Length];
             stream.Read(binFile, 0, tamanho);
-            string envioTeste = Encoding.UTF8.GetString(binFile);
-            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTeste);
+            string envioTexto = Encoding.UTF8.GetString(binFile);
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTexto);
 
-            envioTeste = envioTeste.Replace("<?xml version=\"1.0\"?>", "");
+            envioTexto = envioTexto.Replace("<?xml version=\"1.0\"?>", "");
             // Every tag, opening and closing, gets the tipos: prefix. The next Replace repairs
             // closing tags, and the ones after that take the prefix back off the root,
             // IdentificacaoRps and Prestador. Only their children stay prefixed.
-            envioTeste = envioTeste.Replace("<", "<tipos:");
-            envioTeste = envioTeste.Replace("<tipos:/", "</tipos:");
+            envioTexto = envioTexto.Replace("<", "<tipos:");
+            envioTexto = envioTexto.Replace("<tipos:/", "</tipos:");
             // Matches the root only as the serializer writes it with xsd declared before xsi. Any
             // other attribute order leaves the root prefixed.
-            envioTeste = envioTeste.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
+            envioTexto = envioTexto.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
             // Covers the root written with xsi declared before xsd.
-            envioTeste = envioTeste.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
-            envioTeste = envioTeste.Replace("<tipos:IdentificacaoRps>","<IdentificacaoRps>");
-            envioTeste = envioTeste.Replace("</tipos:IdentificacaoRps>", "</IdentificacaoRps>");
-            envioTeste = envioTeste.Replace("<tipos:Prestador>", "<Prestador>");
-            envioTeste = envioTeste.Replace("</tipos:Prestador>", "</Prestador>");
-            envioTeste = envioTeste.Replace("</tipos:ConsultarNfseRpsEnvio>", "</ConsultarNfseRpsEnvio>");
+            envioTexto = envioTexto.Replace("<tipos:ConsultarNfseRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
+            envioTexto = envioTexto.Replace("<tipos:IdentificacaoRps>","<IdentificacaoRps>");
+            envioTexto = envioTexto.Replace("</tipos:IdentificacaoRps>", "</IdentificacaoRps>");
+            envioTexto = envioTexto.Replace("<tipos:Prestador>", "<Prestador>");
+            envioTexto = envioTexto.Replace("</tipos:Prestador>", "</Prestador>");
+            envioTexto = envioTexto.Replace("</tipos:ConsultarNfseRpsEnvio>", "</ConsultarNfseRpsEnvio>");
 
 
-            nfsecomum.Log.WriteLine("ENVIO alterado\r\n" + envioTeste);
+            nfsecomum.Log.WriteLine("ENVIO alterado\r\n" + envioTexto);
 
             XmlDocument xmlDoc2 = new XmlDocument();
             // Parsing here also checks that the text rewriting produced well-formed XML. Broken
             // markup throws before anything is sent.
-            xmlDoc2.LoadXml(envioTeste);
+            xmlDoc2.LoadXml(envioTexto);
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
@@ -453,10 +453,10 @@ namespace plugins
                 // Signed on IdentificacaoRps, with no Id attribute name passed.
                 nfsecomum.AssinadorXml.AssinaXML(certificado, "IdentificacaoRps", null, null, ref xmlDoc2);
             }
-            envioTeste = xmlDoc2.OuterXml;
-            nfsecomum.Log.WriteLine("Envio assinado \n" + envioTeste);
+            envioTexto = xmlDoc2.OuterXml;
+            nfsecomum.Log.WriteLine("Envio assinado \n" + envioTexto);
 
-            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarNfsePorRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:ConsultarNfsePorRpsRequest></soapenv:Body></soapenv:Envelope>";
+            String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:ConsultarNfsePorRpsRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTexto + "]]></nfseDadosMsg></nfse:ConsultarNfsePorRpsRequest></soapenv:Body></soapenv:Envelope>";
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
 
 
@@ -491,24 +491,24 @@ namespace plugins
         {
             nfsecomum.Log.WriteLine("plugin_giss204 BeltaroCancelarNfse " + VERSAO);
 
-            nfse_giss_204.CancelarNfseEnvio teste1 = this.ConverteCancelarNfseEnvio(envio);
+            nfse_giss_204.CancelarNfseEnvio envioGiss = this.ConverteCancelarNfseEnvio(envio);
 
             Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_giss_204.CancelarNfseEnvio));
-            serializer.Serialize(stream, teste1);
+            serializer.Serialize(stream, envioGiss);
             stream.Seek(0, SeekOrigin.Begin);
 
             int tamanho = (int)stream.Length;
             Byte[] binFile = new Byte[stream.Length];
             stream.Read(binFile, 0, tamanho);
-            string envioTeste = Encoding.UTF8.GetString(binFile);
-            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTeste);
+            string envioTexto = Encoding.UTF8.GetString(binFile);
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + envioTexto);
 
             XmlDocument envioXML = new XmlDocument();
-            envioXML.LoadXml(envioTeste);
+            envioXML.LoadXml(envioTexto);
 
          
-            envioTeste = envioTeste.Replace("<?xml version=\"1.0\"?>", "");
+            envioTexto = envioTexto.Replace("<?xml version=\"1.0\"?>", "");
 
             
             XmlNamespaceManager ns = new XmlNamespaceManager(envioXML.NameTable);
@@ -532,26 +532,26 @@ namespace plugins
             nfseNode3.Attributes.Append(attrEnviarLote2);
             nfseNode3.Attributes.Append(attrEnviarLote3);
 
-            envioTeste = envioXML.OuterXml;
+            envioTexto = envioXML.OuterXml;
             // The opening tag is matched without '>' so it also matches when the element carries
             // attributes. The other tags must appear with no attributes to be renamed.
-            envioTeste = envioTeste.Replace("<InfPedidoCancelamento", "<tipos:InfPedidoCancelamento").Replace("</InfPedidoCancelamento>", "</tipos:InfPedidoCancelamento>");
-            envioTeste = envioTeste.Replace("<IdentificacaoNfse>", "<tipos:IdentificacaoNfse> ").Replace("</IdentificacaoNfse>", "</tipos:IdentificacaoNfse>");
+            envioTexto = envioTexto.Replace("<InfPedidoCancelamento", "<tipos:InfPedidoCancelamento").Replace("</InfPedidoCancelamento>", "</tipos:InfPedidoCancelamento>");
+            envioTexto = envioTexto.Replace("<IdentificacaoNfse>", "<tipos:IdentificacaoNfse> ").Replace("</IdentificacaoNfse>", "</tipos:IdentificacaoNfse>");
             // Renames every <Numero> in the request, wherever it appears.
-            envioTeste = envioTeste.Replace("<Numero>", "<tipos:Numero>").Replace("</Numero>", "</tipos:Numero>");
-            envioTeste = envioTeste.Replace("<CpfCnpj>", "<tipos:CpfCnpj>").Replace("</CpfCnpj>", "</tipos:CpfCnpj>");
-            envioTeste = envioTeste.Replace("<Cnpj>", "<tipos:Cnpj>").Replace("</Cnpj>", "</tipos:Cnpj>");
-            envioTeste = envioTeste.Replace("<CodigoMunicipio>", "<tipos:CodigoMunicipio>").Replace("</CodigoMunicipio>","</tipos:CodigoMunicipio>");
-            envioTeste = envioTeste.Replace("<InscricaoMunicipal>", "<tipos:InscricaoMunicipal>").Replace("</InscricaoMunicipal>", "</tipos:InscricaoMunicipal>");
-            envioTeste = envioTeste.Replace("<CodigoCancelamento>", "<tipos:CodigoCancelamento>").Replace("</CodigoCancelamento>", "</tipos:CodigoCancelamento>");
+            envioTexto = envioTexto.Replace("<Numero>", "<tipos:Numero>").Replace("</Numero>", "</tipos:Numero>");
+            envioTexto = envioTexto.Replace("<CpfCnpj>", "<tipos:CpfCnpj>").Replace("</CpfCnpj>", "</tipos:CpfCnpj>");
+            envioTexto = envioTexto.Replace("<Cnpj>", "<tipos:Cnpj>").Replace("</Cnpj>", "</tipos:Cnpj>");
+            envioTexto = envioTexto.Replace("<CodigoMunicipio>", "<tipos:CodigoMunicipio>").Replace("</CodigoMunicipio>","</tipos:CodigoMunicipio>");
+            envioTexto = envioTexto.Replace("<InscricaoMunicipal>", "<tipos:InscricaoMunicipal>").Replace("</InscricaoMunicipal>", "</tipos:InscricaoMunicipal>");
+            envioTexto = envioTexto.Replace("<CodigoCancelamento>", "<tipos:CodigoCancelamento>").Replace("</CodigoCancelamento>", "</tipos:CodigoCancelamento>");
 
 
 
 
-            nfsecomum.Log.WriteLine("ENVIO Alterado\r\n" + envioTeste);
+            nfsecomum.Log.WriteLine("ENVIO Alterado\r\n" + envioTexto);
 
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.LoadXml(envioTeste);
+            xmlDoc.LoadXml(envioTexto);
 
             
 
@@ -563,15 +563,15 @@ namespace plugins
                 
                 // The signed text is read back from the document and the declaration dropped
                 // again, so only element markup goes into the CDATA.
-                envioTeste = xmlDoc.OuterXml;
+                envioTexto = xmlDoc.OuterXml;
                 // Removendo as tags também no assinado
-                envioTeste = envioTeste.Replace("<?xml version=\"1.0\"?>", "");
+                envioTexto = envioTexto.Replace("<?xml version=\"1.0\"?>", "");
             }
 
-            nfsecomum.Log.WriteLine("ENVIO assinado\r\n" + envioTeste);
+            nfsecomum.Log.WriteLine("ENVIO assinado\r\n" + envioTexto);
 
             //Soap 1.1
-           String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:CancelarNfseRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTeste + "]]></nfseDadosMsg></nfse:CancelarNfseRequest></soapenv:Body></soapenv:Envelope>";
+           String soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:CancelarNfseRequest><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" + envioTexto + "]]></nfseDadosMsg></nfse:CancelarNfseRequest></soapenv:Body></soapenv:Envelope>";
 
 
             nfsecomum.Log.WriteLine("ENVELOPE SOAP\r\n" + soap);
