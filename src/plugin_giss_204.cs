@@ -124,42 +124,42 @@ namespace plugins
 
 
             //Adiciona eschema de enviar lote
-            XmlNode nfseNode3 = envioXML.DocumentElement;
+            XmlNode raiz = envioXML.DocumentElement;
             // Drops the serializer's xmlns, xsi and xsd declarations on the root and puts the
             // lot-submission namespace in their place. The new namespaces only take effect once
             // the text is reparsed further down.
-            nfseNode3.Attributes.RemoveAll();
+            raiz.Attributes.RemoveAll();
             XmlAttribute attrEnviarLote = envioXML.CreateAttribute("xmlns");
             attrEnviarLote.Value = "http://www.giss.com.br/enviar-lote-rps-envio-v2_04.xsd";
-            nfseNode3.Attributes.Append(attrEnviarLote);
+            raiz.Attributes.Append(attrEnviarLote);
 
 
             // These lookups still use the nfse.xsd namespace: the DOM nodes keep the namespace
             // they were parsed with, whatever the root's xmlns attribute now says. Each lookup
             // takes only the first match, and a missing node is skipped.
-            XmlNode nodeName5 = envioXML.SelectSingleNode("//ns:NumeroLote", ns);
-            if (nodeName5 != null)
+            XmlNode noNumeroLote = envioXML.SelectSingleNode("//ns:NumeroLote", ns);
+            if (noNumeroLote != null)
             {
-                XmlElement el1 = (XmlElement)nodeName5;
-                el1.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
+                XmlElement elNumeroLote = (XmlElement)noNumeroLote;
+                elNumeroLote.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
             }
-            XmlNode nodeName6 = envioXML.SelectSingleNode("//ns:QuantidadeRps", ns);
-            if (nodeName6 != null)
+            XmlNode noQuantidadeRps = envioXML.SelectSingleNode("//ns:QuantidadeRps", ns);
+            if (noQuantidadeRps != null)
             {
-                XmlElement el2 = (XmlElement)nodeName6;
-                el2.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
+                XmlElement elQuantidadeRps = (XmlElement)noQuantidadeRps;
+                elQuantidadeRps.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
             }
-            XmlNode nodeName7 = envioXML.SelectSingleNode("//ns:Prestador", ns);
-            if (nodeName7 != null)
+            XmlNode noPrestador = envioXML.SelectSingleNode("//ns:Prestador", ns);
+            if (noPrestador != null)
             {
-                XmlElement el3 = (XmlElement)nodeName7;
-                el3.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
+                XmlElement elPrestador = (XmlElement)noPrestador;
+                elPrestador.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
             }
-            XmlNode nodeName8 = envioXML.SelectSingleNode("//ns:ListaRps", ns);
-            if (nodeName8 != null)
+            XmlNode noListaRps = envioXML.SelectSingleNode("//ns:ListaRps", ns);
+            if (noListaRps != null)
             {
-                XmlElement el4 = (XmlElement)nodeName8;
-                el4.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
+                XmlElement elListaRps = (XmlElement)noListaRps;
+                elListaRps.SetAttribute("xmlns", "http://www.giss.com.br/tipos-v2_04.xsd");
             }
 
 
@@ -316,10 +316,10 @@ namespace plugins
             ns.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
             ns.AddNamespace("tipos", "http://www.giss.com.br/tipos-v2_04.xsd");
 
-            XmlNode nfseNode3 = envioXML.DocumentElement;
+            XmlNode raiz = envioXML.DocumentElement;
             // The root gets the lot-query namespace as default, plus tipos and dsig prefixes. Only
             // elements renamed to tipos: below leave the default namespace.
-            nfseNode3.Attributes.RemoveAll();
+            raiz.Attributes.RemoveAll();
 
             XmlAttribute attrEnviarLote = envioXML.CreateAttribute("xmlns");
             XmlAttribute attrEnviarLote2 = envioXML.CreateAttribute("xmlns:tipos");
@@ -331,9 +331,9 @@ namespace plugins
 
             
 
-            nfseNode3.Attributes.Append(attrEnviarLote);
-            nfseNode3.Attributes.Append(attrEnviarLote2);
-            nfseNode3.Attributes.Append(attrEnviarLote3);
+            raiz.Attributes.Append(attrEnviarLote);
+            raiz.Attributes.Append(attrEnviarLote2);
+            raiz.Attributes.Append(attrEnviarLote3);
 
 
 
@@ -515,10 +515,10 @@ namespace plugins
             ns.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
             ns.AddNamespace("tipos", "http://www.giss.com.br/tipos-v2_04.xsd");
 
-            XmlNode nfseNode3 = envioXML.DocumentElement;
+            XmlNode raiz = envioXML.DocumentElement;
             // The root gets the cancellation namespace as default, plus tipos and dsig. The
             // request elements are then moved into tipos by text replacement.
-            nfseNode3.Attributes.RemoveAll();
+            raiz.Attributes.RemoveAll();
 
             XmlAttribute attrEnviarLote = envioXML.CreateAttribute("xmlns");
             XmlAttribute attrEnviarLote2 = envioXML.CreateAttribute("xmlns:tipos");
@@ -528,9 +528,9 @@ namespace plugins
             attrEnviarLote2.Value = "http://www.giss.com.br/tipos-v2_04.xsd";
             attrEnviarLote3.Value = "http://www.w3.org/2000/09/xmldsig#";
 
-            nfseNode3.Attributes.Append(attrEnviarLote);
-            nfseNode3.Attributes.Append(attrEnviarLote2);
-            nfseNode3.Attributes.Append(attrEnviarLote3);
+            raiz.Attributes.Append(attrEnviarLote);
+            raiz.Attributes.Append(attrEnviarLote2);
+            raiz.Attributes.Append(attrEnviarLote3);
 
             envioTexto = envioXML.OuterXml;
             // The opening tag is matched without '>' so it also matches when the element carries
